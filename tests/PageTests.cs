@@ -161,6 +161,9 @@ public class PageTests : IClassFixture<Site>
         var tooMany = Enumerable.Range(0, maxFiles + 1).Select(i => ($"rx{i}.pdf", new byte[] { 1 })).ToArray();
         Open();
         Assert.Contains($"'rx.exe' {Text("ErrFileType")}", Send("", "note", ("rx.exe", [1])));
+        var noOrPartType = Send("", "note", ("rx", [1]), ("rx.df", [1]));
+        Assert.Contains($"'rx' {Text("ErrFileType")}", noOrPartType);
+        Assert.Contains($"'rx.df' {Text("ErrFileType")}", noOrPartType);
         Assert.Contains($"'rx.pdf' {Text("ErrFileSize")}", Send("", "note", ("rx.pdf", tooLarge)));
         Assert.Contains(string.Format(Text("ErrFileCount"), maxFiles), Send("", "note", tooMany));
         Assert.Contains(Text("ErrNoContent"), Send("", ""));

@@ -175,7 +175,7 @@ public class Default : System.Web.UI.Page, System.Web.SessionState.IRequiresSess
                     varFileName = Path.GetFileName(varFileName);
                     varFileExt = Path.GetExtension(varFileName).ToLower();
 
-                    if (_fileTypes.Contains(varFileExt.Trim('.')))
+                    if (varFileName.Length == 0 || _fileTypes.Split(',').Contains(varFileExt.Trim('.')))
                     {
                         if (fileCollection[index].ContentLength > _maxFileSize)
                         {
