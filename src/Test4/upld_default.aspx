@@ -11,7 +11,7 @@
   <p><asp:Label ID="Step2Tag" runat="server" Text="<%$ Resources:LocalizedText, Step2Tag %>" /></p>
   <h3><asp:Label ID="Step2ContactTitle" runat="server" Text="<%$ Resources:LocalizedText, Step2ContactTitle %>" /></h3>
   <asp:TextBox ID="FromEmail" runat="server" />
-  <p><asp:Label ID="Step2CtonactTag" runat="server" Text="<%$ Resources:LocalizedText, Step2CtonactTag %>" /></p>
+  <p><asp:Label ID="Step2ContactTag" runat="server" Text="<%$ Resources:LocalizedText, Step2ContactTag %>" /></p>
   <h3><asp:Label ID="Step2MsgTitle" runat="server" Text="<%$ Resources:LocalizedText, Step2MsgTitle %>" /></h3>
   <asp:TextBox ID="oMsg" runat="server" TextMode="MultiLine" />
   <p><asp:Label ID="Step2MsgTag" runat="server" Text="<%$ Resources:LocalizedText, Step2MsgTag %>" /></p>

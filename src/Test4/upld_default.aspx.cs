@@ -24,7 +24,7 @@ public class Default : System.Web.UI.Page, System.Web.SessionState.IRequiresSess
     protected Label Step2Tag;
     protected Label Step2ContactTitle;
     protected TextBox FromEmail;
-    protected Label Step2CtonactTag;
+    protected Label Step2ContactTag;
     protected Label Step2MsgTitle;
     protected TextBox oMsg;
     protected Label Step2MsgTag;
