@@ -58,7 +58,7 @@ public class Default : System.Web.UI.Page, System.Web.SessionState.IRequiresSess
     private static HttpClient client = null;
 
     /// <summary>
-    /// doinitcult.
+    /// Sets the page culture to the language chosen in lstLocal.
     /// </summary>
     protected override void InitializeCulture()
     {
