@@ -288,9 +288,7 @@ public class Default : System.Web.UI.Page, System.Web.SessionState.IRequiresSess
         {
             try
             {
-                string varFile = "";
-
-                varFile = "RX Upload Tracking Data --- For Internal IT/CIS Use Only\n\r";
+                string varFile = "RX Upload Tracking Data --- For Internal IT/CIS Use Only\n\r";
                 varFile += "Ref #:  " + refNo + "\n\r";
                 varFile += "File Count: " + fileCount.ToString() + "\n\r";
                 varFile += "----------------------------------\n\r";
@@ -309,7 +307,7 @@ public class Default : System.Web.UI.Page, System.Web.SessionState.IRequiresSess
             }
             finally
             {
-                if (content != null) ((IDisposable)content).Dispose();
+                if (content != null) content.Dispose();
             }
         }
     }
@@ -339,7 +337,7 @@ public class Default : System.Web.UI.Page, System.Web.SessionState.IRequiresSess
             }
             finally
             {
-                if (content != null) ((IDisposable)content).Dispose();
+                if (content != null) content.Dispose();
             }
         }
     }
@@ -404,7 +402,6 @@ public class Default : System.Web.UI.Page, System.Web.SessionState.IRequiresSess
             {
                 SendResponse sendJob = response.Content.ReadAsAsync<SendResponse>().Result;
                 returnVal = sendJob.Status + " at " + sendJob.CreateTime;
-                sendJob = null;
             }
             else
             {
