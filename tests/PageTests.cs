@@ -50,7 +50,7 @@ public sealed class Site : IDisposable
 public class PageTests : IClassFixture<Site>
 {
     const string Field = "ctl00$Main$";
-    static readonly string App = Path.Combine(Site.Root, "src/Test4");
+    static readonly string App = Path.Combine(Site.Root, "src/RxUpload");
     static readonly string Jobs = "/tmp/rightfax/jobs";
     readonly Site site;
     readonly HttpClient http = new();
